@@ -100,10 +100,16 @@ namespace ValnoZa.Communication
 
         public void Close()
         {
-            m_pipeStream.Flush();
-            m_pipeStream.Close();
-            m_pipeStream.Dispose();
+            // The stream is let go first: a read still pending when it closes calls Close again,
+            // and then finds nothing left to close.
+            PipeStream pipeStream = m_pipeStream;
             m_pipeStream = null;
+            if (pipeStream != null)
+            {
+                pipeStream.Flush();
+                pipeStream.Close();
+                pipeStream.Dispose();
+            }
         }
 
         protected void SendOnConnectedEvent()
@@ -156,8 +162,13 @@ namespace ValnoZa.Communication
             {
                 if (m_pipeStream == null)
                 {
-                    PipeSecurity pipeSa = new PipeSecurity();
-                    pipeSa.SetAccessRule(new PipeAccessRule("Everyone", PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                    // Pipe access rules exist only on Windows; elsewhere the stream is made without one.
+                    PipeSecurity pipeSa = null;
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    {
+                        pipeSa = new PipeSecurity();
+                        pipeSa.SetAccessRule(new PipeAccessRule("Everyone", PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                    }
 
                     m_pipeStream = new NamedPipeServerStream(m_pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSa);
                     
