@@ -30,7 +30,7 @@ namespace System.ServiceProcess
 
         public ServiceControllerStatus Status
         {
-            get { return GetServiceProcess() != null ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped; }
+            get { return GetServiceProcessId() != 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped; }
         }
 
         public void Start()
@@ -57,11 +57,11 @@ namespace System.ServiceProcess
 
         public void Stop()
         {
-            Process process = GetServiceProcess();
-            if (process != null)
+            int processId = GetServiceProcessId();
+            if (processId != 0)
             {
                 // mono-service calls the service's OnStop on SIGTERM
-                Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+                Process.Start("kill", "-TERM " + processId).WaitForExit();
             }
         }
 
@@ -78,17 +78,25 @@ namespace System.ServiceProcess
             }
         }
 
-        private Process GetServiceProcess()
+        // As with the Service Control Manager, the service runs once its OnStart has returned:
+        // only from then on does mono-service catch SIGTERM (bit 15 of SigCgt).
+        private int GetServiceProcessId()
         {
             try
             {
-                Process process = Process.GetProcessById(int.Parse(File.ReadAllText(m_lockPath).Trim()));
-                return process.HasExited ? null : process;
+                int processId = int.Parse(File.ReadAllText(m_lockPath).Trim());
+                foreach (string line in File.ReadAllLines("/proc/" + processId + "/status"))
+                {
+                    if (line.StartsWith("SigCgt:") && (Convert.ToUInt64(line.Substring(7).Trim(), 16) & 0x4000) != 0)
+                    {
+                        return processId;
+                    }
+                }
             }
             catch (Exception)
             {
-                return null;
             }
+            return 0;
         }
     }
 }
