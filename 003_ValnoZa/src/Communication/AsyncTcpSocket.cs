@@ -218,7 +218,7 @@ namespace ValnoZa.Communication
                         if (socket != null)
                         {
                             int bytesReceived = socket.EndReceive(ar);
-                            if (socket.IsBound && socket != null)
+                            if (socket != null)
                             {
                                 if (bytesReceived == 0)
                                 {
