@@ -16,7 +16,8 @@ public class SocketTests : IDisposable
         protected override void HandleIncomingConnection(IPEndPoint remoteEndpoint) { Events.Add("connected"); }
         protected override void HandleIncomingData(byte[] data, IPEndPoint remoteEndpoint) { Events.Add(Encoding.ASCII.GetString(data)); }
         protected override void HandleSendCompletion(int bytesSent) { }
-        protected override void HandleRemoteClose() { Events.Add("closed"); Close(); }
+        // Close listens again, before the test is told.
+        protected override void HandleRemoteClose() { Close(); Events.Add("closed"); }
     }
 
     // Sends raw bytes, so that a test frames them itself.
@@ -62,23 +63,15 @@ public class SocketTests : IDisposable
     {
         Client client = new Client();
         client.StartAsyncConnect(IPAddress.Loopback, m_port);
-        Assert.True(Expect(client.Events, "connected True"));
-        Assert.True(Expect(m_server.Events, "connected"));
+        Assert.Equal("connected True", Next(client.Events));
+        Assert.Equal("connected", Next(m_server.Events));
         return client;
     }
 
-    // Takes events until the one expected; a remote close may be reported more than once.
-    private static bool Expect(BlockingCollection<string> events, string expected)
+    private static string Next(BlockingCollection<string> events)
     {
         string taken;
-        while (events.TryTake(out taken, 5000))
-        {
-            if (taken == expected)
-            {
-                return true;
-            }
-        }
-        return false;
+        return events.TryTake(out taken, 5000) ? taken : null;
     }
 
     private static byte[] Tpkt(string text)
@@ -97,8 +90,8 @@ public class SocketTests : IDisposable
         first.CopyTo(both, 0);
         second.CopyTo(both, first.Length);
         m_client.StartAsyncSend(both);
-        Assert.True(Expect(m_server.Events, "one"));
-        Assert.True(Expect(m_server.Events, "two"));
+        Assert.Equal("one", Next(m_server.Events));
+        Assert.Equal("two", Next(m_server.Events));
     }
 
     [Fact]
@@ -108,7 +101,7 @@ public class SocketTests : IDisposable
         m_client.StartAsyncSend(new byte[] { frame[0], frame[1], frame[2], frame[3], frame[4] });
         Thread.Sleep(300);
         m_client.StartAsyncSend(Encoding.ASCII.GetBytes("oined"));
-        Assert.True(Expect(m_server.Events, "joined"));
+        Assert.Equal("joined", Next(m_server.Events));
     }
 
     [Fact]
@@ -117,24 +110,24 @@ public class SocketTests : IDisposable
         m_client.StartAsyncSend(new byte[] { 4, 0, 0, 9, 1 });
         Thread.Sleep(300);
         m_client.StartAsyncSend(Tpkt("valid"));
-        Assert.True(Expect(m_server.Events, "valid"));
+        Assert.Equal("valid", Next(m_server.Events));
     }
 
     [Fact]
     public void ServerServesASecondClientAfterTheFirstCloses()
     {
         m_client.Close();
-        Assert.True(Expect(m_server.Events, "closed"));
+        Assert.Equal("closed", Next(m_server.Events));
         m_client = Connect();
         m_client.StartAsyncSend(Tpkt("second"));
-        Assert.True(Expect(m_server.Events, "second"));
+        Assert.Equal("second", Next(m_server.Events));
     }
 
     [Fact]
     public void ClientIsToldOfARemoteClose()
     {
         m_server.StopListening();
-        Assert.True(Expect(m_client.Events, "closed"));
+        Assert.Equal("closed", Next(m_client.Events));
     }
 
     [Fact]
@@ -142,9 +135,9 @@ public class SocketTests : IDisposable
     {
         Udp first = new Udp(), second = new Udp();
         first.StartAsyncSendTo("ping", new IPEndPoint(IPAddress.Loopback, second.GetLocalEndPoint().Port));
-        Assert.True(Expect(second.Events, "ping from " + first.GetLocalEndPoint().Port));
+        Assert.Equal("ping from " + first.GetLocalEndPoint().Port, Next(second.Events));
         second.StartAsyncSendTo("pong", new IPEndPoint(IPAddress.Loopback, first.GetLocalEndPoint().Port));
-        Assert.True(Expect(first.Events, "pong from " + second.GetLocalEndPoint().Port));
+        Assert.Equal("pong from " + second.GetLocalEndPoint().Port, Next(first.Events));
         first.Close();
         second.Close();
     }

@@ -223,6 +223,9 @@ namespace ValnoZa.Communication
                                 if (bytesReceived == 0)
                                 {
                                     QueueDeferredFunctionCall(AsyncSocket_MessageDispatcherCallback_HandleRemoteClose, null);
+                                    // No receive is started again on the closed connection: another
+                                    // remote close would follow and close the next connection.
+                                    return;
                                 }
                                 if (bytesReceived > 0)
                                 {
