@@ -86,7 +86,6 @@ public class ServiceControlTests : IDisposable
     {
         Assert.True(WindowsServices.StartService(Helpers.ServiceName, 10000));
         Assert.True(WindowsServices.CheckServiceIsRunning(Helpers.ServiceName));
-        Thread.Sleep(1000);
         Assert.True(Helpers.ClientProgramRunning());
 
         Assert.True(WindowsServices.StopService(Helpers.ServiceName, 10000));
