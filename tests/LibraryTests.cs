@@ -43,6 +43,15 @@ public class LibraryTests
     }
 
     [Fact]
+    public void NamedPipeServerClosesWhileListeningAndAClientThenCannotConnect()
+    {
+        var server = new NamedPipeServer("ValnoZaTestPipe");
+        server.Listen();
+        server.Close();
+        Assert.ThrowsAny<Exception>(() => new NamedPipeClient("ValnoZaTestPipe").Connect(100));
+    }
+
+    [Fact]
     public void AesDecryptGivesTheTextBackOnlyWithTheSamePassword()
     {
         byte[] text = Encoding.UTF8.GetBytes("secret text");

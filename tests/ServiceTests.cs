@@ -179,12 +179,7 @@ public class ServicePipeTests : IClassFixture<ServicePipeTests.RunningService>
     {
         private global::OtmService.OtmService m_service = new global::OtmService.OtmService();
         public RunningService() { Helpers.StopService(); Helpers.Call(m_service, "OnStart", new object[] { new string[0] }); }
-        public void Dispose()
-        {
-            Helpers.Call(m_service, "OnStop");
-            // mono-service's process ends here, and its listening pipe with it: here it is disposed.
-            ((IDisposable)Helpers.Field(Helpers.Field(m_service, "m_pipeServer"), "m_pipeStream")).Dispose();
-        }
+        public void Dispose() { Helpers.Call(m_service, "OnStop"); }
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -68,10 +69,10 @@ public class SocketTests : IDisposable
         return client;
     }
 
-    private static string Next(BlockingCollection<string> events)
+    private static string Next(BlockingCollection<string> events, int timeout = 5000)
     {
         string taken;
-        return events.TryTake(out taken, 5000) ? taken : null;
+        return events.TryTake(out taken, timeout) ? taken : null;
     }
 
     private static byte[] Tpkt(string text)
@@ -124,6 +125,37 @@ public class SocketTests : IDisposable
     }
 
     [Fact]
+    public void ServerIsToldOnceOfAResetConnection()
+    {
+        m_client.Close();
+        Assert.Equal("closed", Next(m_server.Events));
+        Socket reset = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        reset.Connect(IPAddress.Loopback, m_port);
+        Assert.Equal("connected", Next(m_server.Events));
+        reset.LingerState = new LingerOption(true, 0);
+        reset.Close();
+        Assert.Equal("closed", Next(m_server.Events));
+        Assert.Null(Next(m_server.Events, 500));
+    }
+
+    [Fact]
+    public void ServerListensOnceAPortItCouldNotBindIsFree()
+    {
+        TcpListener holder = new TcpListener(IPAddress.Any, 0);
+        holder.Start();
+        int port = ((IPEndPoint)holder.LocalEndpoint).Port;
+        Server server = new Server(port);
+        server.StartListening();
+        holder.Stop();
+        server.StartListening();
+        Client client = new Client();
+        client.StartAsyncConnect(IPAddress.Loopback, port);
+        Assert.Equal("connected True", Next(client.Events));
+        client.Close();
+        server.StopListening();
+    }
+
+    [Fact]
     public void ClientIsToldOfARemoteClose()
     {
         m_server.StopListening();
@@ -140,6 +172,14 @@ public class SocketTests : IDisposable
         Assert.Equal("pong from " + second.GetLocalEndPoint().Port, Next(first.Events));
         first.Close();
         second.Close();
+
+        // Close lets go of the socket, although an unconnected one cannot be shut down.
+        int openFiles = Directory.GetFiles("/proc/self/fd").Length;
+        for (int i = 0; i < 20; i++)
+        {
+            new Udp().Close();
+        }
+        Assert.InRange(Directory.GetFiles("/proc/self/fd").Length, 0, openFiles + 5);
     }
 
     [Fact]

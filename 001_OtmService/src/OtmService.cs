@@ -145,6 +145,7 @@ namespace OtmService
             if (m_otmWinClientProc != null)
             {
                 TerminateProcess(m_otmWinClientProc);
+                m_otmWinClientProc.Dispose();
                 // Cleared so that the next start launches a fresh client.
                 m_otmWinClientProc = null;
             }
@@ -172,6 +173,8 @@ namespace OtmService
             logFile.WriteLine("TRACE: StopService-START");
 
             StopOtm();
+            // The next start creates the pipe again.
+            m_pipeServer.Close();
 
             logFile.WriteLine("TRACE: StopService-END");
         }
@@ -222,6 +225,10 @@ namespace OtmService
             if (disposing && (components != null))
             {
                 components.Dispose();
+            }
+            if (disposing)
+            {
+                logFile.Dispose();
             }
             base.Dispose(disposing);
         }

@@ -147,7 +147,10 @@ namespace OtmServiceApplication
         {
             // close our end
             m_namedPipeClient.Close();
-            // Clearing the reference makes the next poll tick build and connect a new client.
+            // The versions are asked for again once the next poll tick has built and connected a
+            // new client, which clearing the reference makes it do.
+            m_appVersion = "Unknown";
+            m_otmVersion = "Unknown";
             m_namedPipeClient = null;
         }
 
@@ -181,9 +184,9 @@ namespace OtmServiceApplication
         //----------------------------------------------------
         private void AutoRestartTimerExpired(Object state)
         {
-            // This runs on a thread-pool thread, not the UI thread, because it is a
-            // System.Threading.Timer callback.
-            TimeTriggeredRestart();
+            // This runs on a thread-pool thread, because it is a System.Threading.Timer callback, so
+            // the restart, which updates the menu, is handed to the UI thread.
+            BeginInvoke(new MethodInvoker(TimeTriggeredRestart));
         }
 
         //---------------------------------------------------------------

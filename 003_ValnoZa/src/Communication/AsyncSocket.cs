@@ -56,6 +56,10 @@ namespace ValnoZa.Communication
                 m_messageDispatcher.Stop();
                 m_messageDispatcher = null;
             }
+            if (m_socket != null)
+            {
+                m_socket.Close();
+            }
         }
 
         public IPEndPoint GetLocalEndPoint()
@@ -81,6 +85,9 @@ namespace ValnoZa.Communication
                 catch (Exception e)
                 {
                     Logger.GetInstance().Error("Exception: AsyncSocket.Close(): " + e.ToString());
+                    // Shutdown fails on a socket that is not connected or was reset: close it all the same
+                    m_socket.Close();
+                    m_socket = null;
                 }
             }
         }

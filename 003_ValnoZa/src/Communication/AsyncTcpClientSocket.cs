@@ -49,6 +49,8 @@ namespace ValnoZa.Communication
                 catch (Exception e)
                 {
                     Logger.GetInstance().Error("Exception: AsyncTcpClientSocket.StartAsyncConnect():" + e.ToString());
+                    m_connectionInProgress = false;
+                    QueueDeferredFunctionCall(AsyncTcpClientSocket_MessageDispatcherCallback_HandleOutgoingConnectCompletion, false);
                 }
             }
         }
@@ -63,7 +65,8 @@ namespace ValnoZa.Communication
         {
             try
             {
-                IPAddress[] addresses = Dns.GetHostEntry(hostName).AddressList;
+                // the socket is IPv4, so only the host's IPv4 addresses can be connected to
+                IPAddress[] addresses = Array.FindAll(Dns.GetHostEntry(hostName).AddressList, address => address.AddressFamily == AddressFamily.InterNetwork);
                 if (addresses.Length > 0)
                 {
                     StartAsyncConnect(addresses[0], port);

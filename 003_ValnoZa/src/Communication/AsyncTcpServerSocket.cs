@@ -25,6 +25,8 @@ namespace ValnoZa.Communication
                 catch (Exception e)
                 {
                     Logger.GetInstance().Error("Exception: AsyncTcpServerSocket.ListenerEntry(): Bind failed: " + e.ToString());
+                    // not stored, so that StartListening tries the port again
+                    throw;
                 }
             }
             public int LocalPort { get; set; }

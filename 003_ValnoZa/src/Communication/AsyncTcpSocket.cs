@@ -223,8 +223,9 @@ namespace ValnoZa.Communication
                                 if (bytesReceived == 0)
                                 {
                                     QueueDeferredFunctionCall(AsyncSocket_MessageDispatcherCallback_HandleRemoteClose, null);
-                                    // No receive is started again on the closed connection: another
-                                    // remote close would follow and close the next connection.
+                                    // No receive is started again on the closed connection, here or after
+                                    // a failed receive: another remote close would follow and close the
+                                    // next connection.
                                     return;
                                 }
                                 if (bytesReceived > 0)
@@ -246,6 +247,7 @@ namespace ValnoZa.Communication
                 {
                     Logger.GetInstance().Error("Exception: AsyncTcpSocket.ReceiveCallback(): " + e.ToString());
                     QueueDeferredFunctionCall(AsyncSocket_MessageDispatcherCallback_HandleRemoteClose, null);
+                    return;
                 }
             }
 

@@ -121,12 +121,13 @@ namespace ValnoZa.Communication
                         int bytesReceived = socket.EndReceiveFrom(ar, ref endpoint);
                         remoteEndpoint = endpoint as IPEndPoint;
 
-                        if (bytesReceived <= 0)
+                        if (bytesReceived < 0)
                         {
                             QueueDeferredFunctionCall(AsyncSocket_MessageDispatcherCallback_HandleRemoteClose);
                         }
-                        else if (bytesReceived > 0)
+                        else if (bytesReceived >= 0)
                         {
+                            // a datagram may be empty: it is handed on like any other
                             data = new byte[bytesReceived];
                             // Get the data from the buffer
                             Buffer.BlockCopy(m_receiveBuffer, 0, data, 0, bytesReceived);
@@ -136,7 +137,9 @@ namespace ValnoZa.Communication
                     {
                         if (se.SocketErrorCode == SocketError.ConnectionReset)
                         {
+                            // CreateSocket starts the new socket's receive; a second one would share its buffer
                             CreateSocket(m_localEndpoint);
+                            return;
                         }
                         else
                         {

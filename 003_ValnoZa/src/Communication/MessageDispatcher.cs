@@ -36,6 +36,7 @@ namespace ValnoZa.Communication
         //----------------------------------------------------------------------
         public void Start()
         {
+            m_runThread = true;
             m_thread = new Thread(DispatcherThreadLoop);
             m_thread.Name = m_name;
             m_thread.IsBackground = true;
@@ -88,7 +89,6 @@ namespace ValnoZa.Communication
         //----------------------------------------------------------------------
         private void DispatcherThreadLoop()
         {
-            m_runThread = true;
             while (m_runThread)
             {
                 bool messageQueueCountIsZero = true;

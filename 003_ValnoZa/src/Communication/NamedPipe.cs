@@ -19,6 +19,7 @@ namespace ValnoZa.Communication
         protected String m_pipeName;
 
         private Byte[] m_rxBuffer;
+        private System.Text.Decoder m_rxDecoder;
         private const int RxBUfferSize = 1024;
 
         public NamedPipe(String name)
@@ -26,6 +27,7 @@ namespace ValnoZa.Communication
             m_pipeStream = null;
             m_pipeName = name;
             m_rxBuffer = new Byte[RxBUfferSize];
+            m_rxDecoder = System.Text.Encoding.UTF8.GetDecoder();
         }
 
         public void Send(String sendStr)
@@ -76,7 +78,9 @@ namespace ValnoZa.Communication
 
                 if (bytesRead > 0)
                 {
-                    String receivedStr = System.Text.Encoding.UTF8.GetString(m_rxBuffer, 0, bytesRead);
+                    // the decoder keeps the start of a character that the read boundary split
+                    char[] rxChars = new char[System.Text.Encoding.UTF8.GetMaxCharCount(bytesRead)];
+                    String receivedStr = new String(rxChars, 0, m_rxDecoder.GetChars(m_rxBuffer, 0, bytesRead, rxChars, 0));
                     if (OnReceive != null)
                     {
                         OnReceive(receivedStr);
@@ -106,7 +110,11 @@ namespace ValnoZa.Communication
             m_pipeStream = null;
             if (pipeStream != null)
             {
-                pipeStream.Flush();
+                // Flush throws on a pipe that is not (or no longer) connected
+                if (pipeStream.IsConnected)
+                {
+                    pipeStream.Flush();
+                }
                 pipeStream.Close();
                 pipeStream.Dispose();
             }
@@ -146,6 +154,7 @@ namespace ValnoZa.Communication
             catch (Exception)
             {
                 Close();
+                throw;
             }
         }
     }
