@@ -211,10 +211,10 @@ namespace ValnoZa.Communication
             {
                 try
                 {
-                    AsyncTcpSocket asynSocket = (AsyncTcpSocket)ar.AsyncState;
-                    if (asynSocket != null)
+                    AsyncTcpSocket asyncSocket = (AsyncTcpSocket)ar.AsyncState;
+                    if (asyncSocket != null)
                     {
-                        Socket socket = asynSocket.m_socket;
+                        Socket socket = asyncSocket.m_socket;
                         if (socket != null)
                         {
                             int bytesReceived = socket.EndReceive(ar);

@@ -20,13 +20,13 @@ namespace ValnoZa.Communication
 
         private Byte[] m_rxBuffer;
         private System.Text.Decoder m_rxDecoder;
-        private const int RxBUfferSize = 1024;
+        private const int RxBufferSize = 1024;
 
         public NamedPipe(String name)
         {
             m_pipeStream = null;
             m_pipeName = name;
-            m_rxBuffer = new Byte[RxBUfferSize];
+            m_rxBuffer = new Byte[RxBufferSize];
             m_rxDecoder = System.Text.Encoding.UTF8.GetDecoder();
         }
 
@@ -61,7 +61,7 @@ namespace ValnoZa.Communication
         {
             try
             {
-                m_pipeStream.BeginRead(m_rxBuffer, 0, RxBUfferSize, new AsyncCallback(AsyncReadCallback), m_pipeStream);
+                m_pipeStream.BeginRead(m_rxBuffer, 0, RxBufferSize, new AsyncCallback(AsyncReadCallback), m_pipeStream);
             }
             catch (Exception)
             {
