@@ -101,7 +101,7 @@ namespace ValnoZa.Communication
                 }
                 catch (SocketException e)
                 {
-                    if ((e.ErrorCode != 10060) && (e.ErrorCode != 10061))
+                    if ((e.SocketErrorCode != SocketError.TimedOut) && (e.SocketErrorCode != SocketError.ConnectionRefused))
                     {
                         Logger.GetInstance().Error("SocketException: AsyncTcpClientSocket.ConnectCallback(): " + e.ToString());
                     }
