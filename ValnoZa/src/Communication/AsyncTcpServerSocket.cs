@@ -144,8 +144,6 @@ namespace ValnoZa.Communication
             {
                 lock (the_listenersLock)
                 {
-                    int localPort = (int)ar.AsyncState;
-
                     ListenerEntry listenerEntry = (ListenerEntry)the_listeners[m_localEndpoint.Port];
 
                     if (listenerEntry != null)

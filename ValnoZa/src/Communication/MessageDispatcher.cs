@@ -70,7 +70,7 @@ namespace ValnoZa.Communication
             deferredFunctionCall.Param1 = param1;
             deferredFunctionCall.Param2 = param2;
 
-            QueueMessage((Object)deferredFunctionCall);
+            QueueMessage(deferredFunctionCall);
         }
 
         //----------------------------------------------------------------------
